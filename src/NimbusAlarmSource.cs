@@ -317,7 +317,7 @@ namespace nsNimbusAlarmSource_Alarmus {
                     {
 					    // A write error closes the socket, which makes the reader thread's Read
 					    // fail and start a reconnect.
-					    TCPHelper.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
+					    SocketClient.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
 					    NimbusAlarmSource.SysLog.SysLog(SocketClient.Description + " - could not send data: " + e.Message);
 					}
 				}
@@ -665,7 +665,7 @@ namespace nsNimbusAlarmSource_Alarmus {
 								if (iPacketLength < 0 || iPacketLength >= TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH - 4) 
                                 {
 									NimbusAlarmSource.SysLog.SysLog(SocketClient.Description + "Packet size was reported to " + iPacketLength.ToString() + " bytes, but could be no more than " + ((int) (TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH - 4)).ToString() + " bytes!");
-									TCPHelper.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient); // We also do a resync attempt automatically...
+									SocketClient.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient); // We also do a resync attempt automatically...
 									break; // start reconnect procedure
 								}
 
@@ -721,7 +721,7 @@ namespace nsNimbusAlarmSource_Alarmus {
 												if (this.AlarmusServerProtocolAgreedVersion < TcpSocketClient.ALARM_SOURCE_PROTOCOL_MIN_VERSION) 
                                                 {
 													NimbusAlarmSource.SysLog.SysLog("Alarmus Server {0} has wrong protocol version {1}..{2}, we support only {3}..{4}", sClientIP, iMinVersion, iMaxVersion, TcpSocketClient.ALARM_SOURCE_PROTOCOL_MIN_VERSION, TcpSocketClient.ALARM_SOURCE_PROTOCOL_MAX_VERSION);
-													TCPHelper.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
+													SocketClient.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
 													this.ConnectionsIsNegotiated = false;
 												} 
                                                 else 
@@ -741,14 +741,14 @@ namespace nsNimbusAlarmSource_Alarmus {
 											else 
                                             {
 												NimbusAlarmSource.SysLog.SysLog("Alarmus Server {0} did not accept us, check Alarmus logs to determine what problem there is (Message: {1}). We will try to reconnect cyclically using a {2} msec interval.", sClientIP, sResult, SocketClient.ReconnectInterval);
-												TCPHelper.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
+												SocketClient.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
 												this.ConnectionsIsNegotiated = false;
 											}
 										}
 										else
 										{
 											NimbusAlarmSource.SysLog.SysLog("Alarmus Server {0} failed to send Welcome packet", sClientIP);
-											TCPHelper.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
+											SocketClient.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
 										}
 									}
 								}
@@ -767,7 +767,7 @@ namespace nsNimbusAlarmSource_Alarmus {
 							if (this.inBufferLength == TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH) 
                             {
 								NimbusAlarmSource.SysLog.SysLog(SocketClient.Description + " - too many characters in one packet!");
-								TCPHelper.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
+								SocketClient.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
 							}
 						}
 					}
