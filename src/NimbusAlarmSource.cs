@@ -596,8 +596,10 @@ namespace nsNimbusAlarmSource_Alarmus {
 				try 
                 {
 					this.ConnectionsIsNegotiated = false;
-					// Negotiation is reset on every connect attempt, so events are held back until
-					// the server sends WELCOME again.
+					this.inBufferLength = 0;
+					// Negotiation and the input buffer are reset on every connect attempt, so events
+					// are held back until the server sends WELCOME again, and no bytes of the last
+					// connection are parsed as part of the new one.
 					this.tcpClient = new TcpClient();
 					this.tcpClient.Connect(SocketClient.ServerAddress, SocketClient.ServerPort);
 					this.TimeoutTimer = 0;
@@ -630,7 +632,8 @@ namespace nsNimbusAlarmSource_Alarmus {
                             int numBytes = 0;
 							try 
                             {
-                                // Reads append after any partial packet left from earlier reads.
+                                // Reads append after any partial packet left from earlier reads
+                                // on this connection.
                                 // The count requested never goes past the end of inBuffer.
                                 numBytes = this.networkStream.Read(inBuffer, inBufferLength, TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH - inBufferLength);
                                 if (numBytes <= 0)
@@ -847,7 +850,7 @@ namespace nsNimbusAlarmSource_Alarmus {
 					switch(iPacketType) 
                     {
 						case TcpSocketClient.ALARMSOURCE_PACKET_TYPE_ALARM_ACK:
-                            SendAlarmEventPacket(TcpSocketClient.EVENTTYPE_ACKED, ulSCADAHandle, sTagName, "", "", -1, 0, 0, "");
+                            SendAlarmEventPacket(TcpSocketClient.EVENTTYPE_ACKED, ulSCADAHandle, sTagName, "", "", -1, 0, 0, sUserName);
 							break;
 					
 						case TcpSocketClient.ALARMSOURCE_PACKET_TYPE_ALARM_DISABLE:
