@@ -52,7 +52,7 @@ namespace nsNimbusAlarmSource.Tests {
         void StartNegotiated()
         {
             this.Start();
-            Expect("IDENTIFY");
+            Expect("IDENTIFY", "12290", "12290", "Nimbus");
             Expect("STATUS", "0");
             WaitFor(() => NimbusAlarmSource.AlarmusConnection.IsConnectedAndFine());
         }
@@ -89,10 +89,7 @@ namespace nsNimbusAlarmSource.Tests {
         [Fact]
         public void HandshakeIdentifiesAndAcksTheWelcome()
         {
-            this.Start();
-            Expect("IDENTIFY", "12290", "12290", "Nimbus");
-            Expect("STATUS", "0");
-            WaitFor(() => NimbusAlarmSource.AlarmusConnection.IsConnectedAndFine());
+            StartNegotiated();
             Assert.Contains("Connected to Alarmus Server 127.0.0.1:" + this.Peer.Port, Log());
         }
 
