@@ -660,14 +660,14 @@ namespace nsNimbusAlarmSource_Alarmus {
                                 // order.
                                 iPacketLength = BitConverter.ToInt32(this.inBuffer, 0);
                                 iPacketType = BitConverter.ToInt32(this.inBuffer, 4);
-								// The check allows at most MAX_ALARMSOURCE_PACKET_LENGTH - 5
-								// payload bytes (20475). The header plus payload then fits in the
+								// The check allows at most MAX_ALARMSOURCE_PACKET_LENGTH - 8
+								// payload bytes (20472). The header plus payload then fits in the
 								// 20480-byte inBuffer. A length outside this range means the
 								// stream is out of step, so the socket is closed and the outer
 								// loop reconnects.
-								if (iPacketLength < 0 || iPacketLength >= TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH - 4) 
+								if (iPacketLength < 0 || iPacketLength > TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH - 8) 
                                 {
-									NimbusAlarmSource.SysLog.SysLog(SocketClient.Description + " - Packet size was reported to " + iPacketLength.ToString() + " bytes, but could be no more than " + ((int) (TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH - 4)).ToString() + " bytes!");
+									NimbusAlarmSource.SysLog.SysLog(SocketClient.Description + " - Packet size was reported to " + iPacketLength.ToString() + " bytes, but could be no more than " + ((int) (TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH - 8)).ToString() + " bytes!");
 									SocketClient.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient); // We also do a resync attempt automatically...
 									break; // start reconnect procedure
 								}
