@@ -667,7 +667,7 @@ namespace nsNimbusAlarmSource_Alarmus {
 								// loop reconnects.
 								if (iPacketLength < 0 || iPacketLength > TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH - 8) 
                                 {
-									NimbusAlarmSource.SysLog.SysLog(SocketClient.Description + " - Packet size was reported to " + iPacketLength.ToString() + " bytes, but could be no more than " + ((int) (TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH - 8)).ToString() + " bytes!");
+									NimbusAlarmSource.SysLog.SysLog(SocketClient.Description + " - Packet size was reported to " + iPacketLength.ToString() + " bytes, but could be no more than " + (TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH - 8).ToString() + " bytes!");
 									SocketClient.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient); // We also do a resync attempt automatically...
 									break; // start reconnect procedure
 								}
