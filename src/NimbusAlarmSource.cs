@@ -582,10 +582,9 @@ namespace nsNimbusAlarmSource_Alarmus {
         /// </summary>
         public int TranslatePriority(string sPriority)
         {
-            int theTemp = -1;
-            theTemp = PrivateProfile.GetIniFileInt("Category", sPriority, theTemp);
-            if (theTemp < 0) { theTemp = -1; }
-            return theTemp;
+            int iPriority = PrivateProfile.GetIniFileInt("Category", sPriority, -1);
+            if (iPriority < 0) { iPriority = -1; }
+            return iPriority;
         }
 
 		public void RunThread() 
