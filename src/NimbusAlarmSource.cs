@@ -447,8 +447,6 @@ namespace nsNimbusAlarmSource_Alarmus {
 
         public bool SendAlarmEvent(AlarmEvent alarmEvent, int iEventType)
         {
-            string Tag = alarmEvent.Tag;
-
             // The priority is translated only for activations. A non-empty priority that does not
             // translate causes the event to be dropped. It still returns true, so the caller does
             // not retry.
@@ -475,7 +473,7 @@ namespace nsNimbusAlarmSource_Alarmus {
 			TCPHelper.UInt32toStringPacket(ref BUFF, ref iSize, 0);
 			// The field layout matches SendAlarmEventPacket. Here the handle field is always 0,
 			// and Area fills the slot that is empty there.
-			TCPHelper.StringtoStringPacket(ref BUFF, ref iSize, Tag); 
+			TCPHelper.StringtoStringPacket(ref BUFF, ref iSize, alarmEvent.Tag); 
 			TCPHelper.StringtoStringPacket(ref BUFF, ref iSize, ""); 
             TCPHelper.StringtoStringPacket(ref BUFF, ref iSize, alarmEvent.Name); 
             TCPHelper.StringtoStringPacket(ref BUFF, ref iSize, alarmEvent.Description); 
