@@ -281,9 +281,9 @@ namespace nsNimbusAlarmSource_Alarmus {
 
 		public bool ConnectionsIsNegotiated;
 
-		public TcpSocketClientThread(TcpSocketClient tssSocketClient) 
+		public TcpSocketClientThread(TcpSocketClient tcpSocketClient) 
         {
-			this.SocketClient = tssSocketClient;
+			this.SocketClient = tcpSocketClient;
 		}
 
 		public bool SendPacket(int iPacketType, Byte[] pPacket, int iPacketLength, bool bSendEvenIfWehaveNotNegotiatedConnection) 
